@@ -11,7 +11,7 @@ namespace FileConvertServer
     {
         public void ProcessRequest(HttpContext context)
         {
-            string rootPath = HttpContext.Current.Server.MapPath(@"\attachment");//服务器附件路径
+            string rootPath = HttpContext.Current.Server.MapPath("~/attachment");//服务器附件路径
            string  name = HttpUtility.UrlDecode(context.Request.QueryString["name"], Encoding.UTF8);
             string view = context.Request.QueryString["view"];
             string filePath;

@@ -11,6 +11,8 @@ using Newtonsoft.Json;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Drawing;
+using PdfSharp.Fonts;
+using PdfSharp.Snippets.Font;
 using System.Globalization;
 
 
@@ -22,11 +24,13 @@ namespace FileConvertServer
         List<string> wordFileList;
         List<string> pdfFileList;
 
-        string rootPath = HttpContext.Current.Server.MapPath(@"\attachment");
+        string rootPath = HttpContext.Current.Server.MapPath("~/attachment");
         string temp_pdfPath = "";
         string pdfPath = "";
         string parm = null;
         string number = "";
+
+        static FileConvert() => GlobalFontSettings.FallbackFontResolver = new FailsafeFontResolver();
         /// <summary>
         /// wordToPdf接口
         /// </summary>
@@ -198,7 +202,7 @@ namespace FileConvertServer
             string fontName = "Imago";            //PDF水印文字字体
             //颜色        
             XColor xc = XColor.FromArgb(140, 211, 211, 211);
-            XFont font = new XFont(fontName, emSize, XFontStyle.Bold);
+            XFont font = new XFont(fontName, emSize, XFontStyleEx.Bold);
             File.SetAttributes(fileOut, File.GetAttributes(fileOut) & ~FileAttributes.ReadOnly);
             document = PdfReader.Open(fileOut);
             if (document.Version < 14)
