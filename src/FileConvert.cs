@@ -65,6 +65,8 @@ namespace FileConvertServer
 
                 Logtest("parm:" + parm);
                 number = HttpUtility.UrlDecode(d["合同编码"], Encoding.UTF8);
+                if (Path.GetFileName(number) != number)
+                    throw new ArgumentException("合同编码不能包含路径:" + number);
                 Logtest("1111111");
                 for (int i = 0; i < wordFileList.Count; i++)
                 {
@@ -117,6 +119,7 @@ namespace FileConvertServer
                     Logtest("66666666");
                     pdfFileList.Add(fileName);
                     ((MsWord._Document)document).Close(ref missing, ref missing, ref missing);
+                    document = null;
                 }
             }
             catch (System.Threading.ThreadAbortException e1)
@@ -174,9 +177,9 @@ namespace FileConvertServer
                 }
             }
             string fileName = number + ".pdf";
-            if (File.Exists(fileName))
+            if (File.Exists(pdfPath + "\\" + fileName))
             {
-                File.Delete(fileName);
+                File.Delete(pdfPath + "\\" + fileName);
             }
             outputDocument.Save(pdfPath + "\\" + fileName);
             outputDocument.Close();

@@ -2,6 +2,7 @@
 // host program these machines lack. It holds only what FileConvert calls: it opens a .docx,
 // replaces text in its runs, saves it, and exports its paragraphs as lines of a PDF (PDFsharp).
 // On a server with Word, the real interop assembly takes its place.
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -111,6 +112,7 @@ namespace Microsoft.Office.Interop.Word
         internal static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
         internal readonly XDocument xml;
         readonly string path;
+        bool closed;
 
         internal Document(string path)
         {
@@ -155,6 +157,9 @@ namespace Microsoft.Office.Interop.Word
 
         public void Close(ref object p1, ref object p2, ref object p3)
         {
+            if (closed)
+                throw new InvalidOperationException(path + " is closed already");
+            closed = true;
         }
     }
 }

@@ -82,9 +82,14 @@ namespace FileConvertServer.Tests
         }
 
         [Fact]
-        public void ConvertWithoutContractNumberAnswersEx2()
+        public void ConvertFailuresAnswerEx2()
         {
+            string a = Docx(Directory.CreateTempSubdirectory().FullName, "a.docx", "Contract ${合同编码}");
+
             Assert.StartsWith("ex2:", ConvertFiles("[]", "{\"甲方\":\"ACME\"}"));
+            Assert.StartsWith("ex2:", ConvertFiles($"[\"{a}\",\"/no/such/contract.docx\"]", "{\"合同编码\":\"HT-003\"}"));
+            Assert.StartsWith("ex2:", ConvertFiles($"[\"{a}\"]", "{\"合同编码\":\"../HT-004\"}"));
+            Assert.False(File.Exists(Path.Combine(Server.Attachment, "HT-004.pdf")));
         }
 
         [Fact]
