@@ -39,7 +39,6 @@ namespace FileConvertServer
         public FileConvert(List<string> _fileList,
             string _parm)
         {
-            wordFileList = new List<string>();
             pdfFileList = new List<string>();
 
             wordFileList = _fileList;
@@ -158,10 +157,8 @@ namespace FileConvertServer
         {
             PdfDocument outputDocument = new PdfDocument();
 
-            RegionInfo region = RegionInfo.CurrentRegion;
-            bool isMetric = region.IsMetric;
             Logtest(RegionInfo.CurrentRegion.Name);
-            Logtest(isMetric.ToString());
+            Logtest(RegionInfo.CurrentRegion.IsMetric.ToString());
 
             outputDocument.PageLayout = PdfPageLayout.OneColumn;//单列连续阅读
 
@@ -256,8 +253,7 @@ namespace FileConvertServer
                 foreach (string f in files)
                 {
                     DateTime dt = File.GetCreationTime(f);
-                    long n = now.Ticks - dt.Ticks;
-                    TimeSpan d = new TimeSpan(n);
+                    TimeSpan d = now - dt;
                     if (d.TotalDays > days) File.Delete(f);
                 }
             }
